@@ -185,6 +185,61 @@ public static partial class Tray
         return DefWindowProcW(h, m, w, l);
     }
 
+    /// <summary>The hidden window that owns the icon, and its pump. Returns
+    /// once the menu's Quit has destroyed the window.</summary>
+    public static unsafe void Run()
+    {
+        const uint NIF_MESSAGE = 1, NIF_ICON = 2, NIF_TIP = 4;
+        nint inst = GetModuleHandleW(0);
+        fixed (char* name = "RedlineLink")
+        {
+            var wc = new WNDCLASSEXW
+            {
+                cbSize = (uint)sizeof(WNDCLASSEXW), hInstance = inst,
+                lpfnWndProc = (nint)(delegate* unmanaged<nint, uint, nint, nint, nint>)&WndProc,
+                lpszClassName = (nint)name
+            };
+            RegisterClassExW(&wc);
+            hwnd = CreateWindowExW(0, (nint)name, (nint)name, 0, 0, 0, 0, 0,
+                                   0, 0, inst, 0);
+        }
+
+        // The program's own icon if its file has one, else the stock one.
+        nint small = 0;
+        fixed (char* exe = Environment.ProcessPath)
+            ExtractIconExW(exe, 0, null, &small, 1);
+        icon = small != 0 ? small : LoadIconW(0, 32512 /*IDI_APPLICATION*/);
+
+        var d = Data(NIF_MESSAGE | NIF_ICON | NIF_TIP);
+        Shell_NotifyIconW(0 /*NIM_ADD*/, &d);
+        SetTimer(hwnd, 1, 1000, 0);
+
+        MSG m;
+        while (GetMessageW(&m, 0, 0, 0) > 0)
+        {
+            TranslateMessage(&m);
+            DispatchMessageW(&m);
+        }
+        d = Data(0);
+        Shell_NotifyIconW(2 /*NIM_DELETE*/, &d);
+    }
+
+    /// <summary>This icon's entry, with the status and the forwarded count
+    /// as its tip, cut to the 128-char field.</summary>
+    private static unsafe NOTIFYICONDATAW Data(uint flags)
+    {
+        var d = new NOTIFYICONDATAW
+        {
+            cbSize = (uint)sizeof(NOTIFYICONDATAW), hWnd = hwnd, uID = 1,
+            uFlags = flags, uCallbackMessage = 0x8001, hIcon = icon
+        };
+        string tip = "Redline Link: " + Program.Status() +
+                     $", {Program.Forwarded} forwarded";
+        tip.AsSpan(0, Math.Min(tip.Length, 127))
+           .CopyTo(new Span<char>(d.szTip, 128));
+        return d;
+    }
+
     /// <summary>CharSet.Unicode buffers, in the shape
     /// Shell_NotifyIconW expects. Building this per call costs nothing; it
     /// happens a handful of times a second at most.</summary>
