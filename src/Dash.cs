@@ -66,7 +66,7 @@ public sealed class Dash
         var run = $"{p.CarOrdinal}:{p.Pi}";
         // The key includes PI, so the same car after an upgrade that changes its PI counts as a
         // new car.
-        if (run != runCar) { runCar = run; ResetPeaks(); }
+        if (run != runCar) { runCar = run; ResetPeaks(); bestLap = null; }
 
         // Speeds of 200 m/s (720 km/h) or more, and NaN or infinity, are dropped as bad samples.
         if (Ok(p.Speed) && p.Speed > topSpeed && p.Speed < 200) topSpeed = p.Speed;
