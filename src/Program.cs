@@ -78,6 +78,9 @@ public static class Program
 
         WebSockets.Start(WsPort);
 
+        // Without a tray, Ctrl+C sets Quit instead of ending the process, so the heartbeat is
+        // removed below.
+        if (!tray) Console.CancelKeyPress += (_, e) => { e.Cancel = true; Quit = true; };
         if (tray) Tray.Run();
         else while (!Quit) Thread.Sleep(200);
 
