@@ -158,8 +158,9 @@ public static class Program
 
     private static void Receive(UdpClient udp)
     {
-        // Forwarding uses its own socket on an ephemeral port, separate from the listener.
-        using var egress = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
+        // Forwarding uses its own socket on an ephemeral port, separate from the listener; dual
+        // mode lets it reach IPv6 targets such as "[::1]:9000" as well as IPv4 ones.
+        using var egress = new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } };
         var epGame = new IPEndPoint(IPAddress.Any, 0);
 
         while (!Quit)
