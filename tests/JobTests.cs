@@ -1,6 +1,6 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -105,7 +105,7 @@ public class JobTests
     {
         using var c = new Companion();
         c.Start("--port", $"{port}", "--ws-port", $"{wsPort}");
-        c.Until("state.json");
+        c.Until("companion.json"); // written once the listeners are up
         foreach (var path in new[] { "/", "/state", "/state.json" })
         {
             var answer = Companion.Http(wsPort, $"GET {path} HTTP/1.1\r\nHost: localhost:{wsPort}\r\n");
@@ -123,7 +123,7 @@ public class JobTests
     {
         using var c = new Companion();
         c.Start("--port", $"{port}", "--ws-port", $"{wsPort}");
-        c.Until("state.json");
+        c.Until("companion.json"); // written once the listeners are up
         using var tcp = new TcpClient("127.0.0.1", wsPort) { ReceiveTimeout = 5000 };
         var s = tcp.GetStream();
         s.Write(Encoding.ASCII.GetBytes($"GET / HTTP/1.1\r\nHost: localhost:{wsPort}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
@@ -149,13 +149,19 @@ public class JobTests
         while (Frame() != "driving") { }
     }
 
+    [DllImport("libc")] private static extern nint signal(int sig, nint handler);
+    [DllImport("libc")] private static extern int kill(int pid, int sig);
+
     [Fact]
     public void Ctrl_C_ends_with_0_and_removes_the_heartbeat()
     {
+        const int SIGINT = 2;
+        // A SIGINT ignored by whatever started the tests would be ignored by the child too.
+        signal(SIGINT, 0 /*SIG_DFL*/);
         using var c = new Companion();
         c.Start("--port", $"{port}", "--ws-port", $"{wsPort}");
         c.Until("companion.json");
-        Process.Start("kill", $"-INT {c.Process.Id}").WaitForExit();
+        kill(c.Process.Id, SIGINT);
         Assert.True(c.Process.WaitForExit(5000));
         Assert.Equal(0, c.Process.ExitCode);
         Assert.False(File.Exists(c.PathOf("companion.json")));
