@@ -177,7 +177,7 @@ public sealed class Dash
             }
 
             w.WriteStartObject("session");
-            Num(w, "topSpeed", topSpeed > 0 ? R1(topSpeed) : (double?)null);
+            Num(w, "topSpeed", topSpeed > 0 ? R1(topSpeed * 3.6) : (double?)null);
             w.WriteStartObject("peakG");
             Num(w, "lat", R3(peakLat));
             Num(w, "lon", R3(peakLon));
@@ -193,7 +193,7 @@ public sealed class Dash
                 // seen, else "N".
                 string g = GearText(p.Gear) ?? (now - gearAt <= 600 && gear is not null ? gear : "N");
 
-                Num(w, "speed", R1(p.Speed));
+                Num(w, "speed", R1(p.Speed * 3.6)); // m/s to the km/h named in units
                 w.WriteString("gear", g);
                 w.WriteStartObject("rpm");
                 w.WriteNumber("now", Math.Round(p.Rpm));
@@ -204,7 +204,7 @@ public sealed class Dash
                 Num(w, "frac", p.MaxRpm > 0 ? R3(Math.Clamp(p.Rpm / p.MaxRpm, 0, 1)) : (double?)null);
                 w.WriteEndObject();
                 Num(w, "boost", R1(p.Boost));
-                w.WriteNumber("power", Math.Round(p.Power));
+                w.WriteNumber("power", Math.Round(p.Power / 745.7)); // W to hp
                 Num(w, "torque", R1(p.Torque));
                 Num(w, "fuel", R3(Math.Clamp(p.Fuel, 0, 1)));
 

@@ -108,7 +108,7 @@ public static class Program
             if (r.TryGetProperty("network", out var net)) Network = net.ValueKind == JsonValueKind.True;
             if (r.TryGetProperty("forward", out var fw) && fw.ValueKind == JsonValueKind.Array)
                 foreach (var e in fw.EnumerateArray())
-                    if (Targets.Count < 4 && e.ValueKind == JsonValueKind.String)
+                    if (e.ValueKind == JsonValueKind.String)
                     {
                         var ep = Target(e.GetString());
                         if (ep is not null) Targets.Add(ep);
@@ -123,6 +123,9 @@ public static class Program
             if (args[i] == "--port" && int.TryParse(args[i + 1], out int p)) Port = CleanPort(p);
             if (args[i] == "--ws-port" && int.TryParse(args[i + 1], out int w)) WsPort = w;
         }
+        // Only now is the listener's port final, so a target on it is dropped before four are kept.
+        Targets.RemoveAll(ep => IPAddress.IsLoopback(ep.Address) && ep.Port == Port);
+        if (Targets.Count > 4) Targets.RemoveRange(4, Targets.Count - 4);
     }
 
     /// <summary>

@@ -66,10 +66,9 @@ public static class WebSockets
             string origin = h.GetValueOrDefault("Origin", "");
             bool localName = name == "localhost" || name == "127.0.0.1" ||
                              name == "[::1]";
-            // A browser sends Origin: null on requests it treats as local,
-            // which includes the file:// case. A webpage never controls its
-            // own Origin.
-            bool localOrigin = origin == "" || origin == "null" ||
+            // A page opened from file:// sends that as its Origin. "null" is
+            // refused: any webpage can send it from a sandboxed frame.
+            bool localOrigin = origin == "" ||
                 origin.StartsWith("file://", StringComparison.OrdinalIgnoreCase);
 
             if (parts.Length < 2 || parts[0] != "GET" || !localName || !localOrigin)

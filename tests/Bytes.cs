@@ -14,7 +14,7 @@ public static class Bytes
         F(b, 20, accX); F(b, 28, accZ);
         for (int i = 0; i < 4; i++) F(b, 68 + 4 * i, 0.5f);
         I(b, 212, ordinal); I(b, 216, 3); I(b, 220, pi); I(b, 224, 1); I(b, 228, 6);
-        F(b, 256, speed); F(b, 296, bestLap); F(b, 300, lastLap);
+        F(b, 256, speed); F(b, 260, 74570); F(b, 296, bestLap); F(b, 300, lastLap);
         b[319] = (byte)gear;
         return b;
     }

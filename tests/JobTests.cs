@@ -54,7 +54,7 @@ public class JobTests
         Companion.Send(port, new byte[323]);
 
         var s = c.Until("state.json", j => Str(j, "state") == "driving" && j.GetProperty("link").GetProperty("packets").GetInt32() == 60);
-        Assert.Equal(89, s.GetProperty("speed").GetDouble());
+        Assert.Equal((320.4, 100), (s.GetProperty("speed").GetDouble(), s.GetProperty("power").GetDouble())); // 89 m/s, 74570 W
         Assert.Equal("3", Str(s, "gear"));
         Assert.Equal((6000, 0.75), (s.GetProperty("rpm").GetProperty("now").GetDouble(), s.GetProperty("rpm").GetProperty("frac").GetDouble()));
         Assert.InRange(s.GetProperty("link").GetProperty("pps").GetInt32(), 20, 59);
@@ -72,10 +72,10 @@ public class JobTests
         using UdpClient a = Target(IPAddress.Loopback), b = Target(IPAddress.IPv6Loopback), d = Target(IPAddress.Loopback),
             e = Target(IPAddress.Loopback), fifth = Target(IPAddress.Loopback);
         using var c = new Companion();
-        // A bad entry and the listener's own address take no place among the four.
-        File.WriteAllText(c.PathOf("companion-settings.json"), $"{{\"port\": {port}, \"wsPort\": {wsPort}, \"forward\": " +
+        // A bad entry and the listener's own address, set by --port over the file, take no place among the four.
+        File.WriteAllText(c.PathOf("companion-settings.json"), $"{{\"port\": {Companion.FreePort()}, \"wsPort\": {wsPort}, \"forward\": " +
             $"[\"nonsense\", \"localhost:{port}\", \"{Port(a)}\", \"[::1]:{Port(b)}\", \"localhost:{Port(d)}\", \"127.0.0.1:{Port(e)}\", \"{Port(fifth)}\"]}}");
-        c.Start();
+        c.Start("--port", $"{port}");
         c.Until("state.json");
 
         var sent = new[] { "not a dash packet"u8.ToArray(), Bytes.Dash() };
@@ -114,6 +114,7 @@ public class JobTests
         }
         Assert.StartsWith("HTTP/1.1 404", Companion.Http(wsPort, "GET /other HTTP/1.1\r\nHost: 127.0.0.1\r\n"));
         foreach (var request in new[] { "GET / HTTP/1.1\r\nHost: example.com\r\n", "GET / HTTP/1.1\r\nHost: localhost\r\nOrigin: http://example.com\r\n",
+                                        "GET / HTTP/1.1\r\nHost: localhost\r\nOrigin: null\r\n",
                                         "POST / HTTP/1.1\r\nHost: localhost\r\n" })
             Assert.StartsWith("HTTP/1.1 403", Companion.Http(wsPort, request));
     }

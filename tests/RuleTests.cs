@@ -101,7 +101,7 @@ public class RuleTests
         var j = Json(d, 10);
         Assert.Equal(JsonValueKind.Null, j.GetProperty("speed").ValueKind);
         Assert.Equal(JsonValueKind.Null, j.GetProperty("g").GetProperty("lat").ValueKind);
-        Assert.Equal(20, j.GetProperty("session").GetProperty("topSpeed").GetDouble());
+        Assert.Equal(72, j.GetProperty("session").GetProperty("topSpeed").GetDouble());
         Assert.Equal(0, j.GetProperty("session").GetProperty("peakG").GetProperty("lat").GetDouble());
         Assert.Equal(JsonValueKind.Null, j.GetProperty("session").GetProperty("bestLap").ValueKind);
     }
@@ -117,7 +117,7 @@ public class RuleTests
         d.Push(P(speed: 40), 20);
         var j = Json(d, 20);
         var s = j.GetProperty("session");
-        Assert.Equal(50, s.GetProperty("topSpeed").GetDouble());
+        Assert.Equal(180, s.GetProperty("topSpeed").GetDouble()); // km/h
         Assert.Equal(new[] { 1.2, 0.9, 1.5 }, new[] { "lat", "lon", "total" }.Select(k => s.GetProperty("peakG").GetProperty(k).GetDouble()));
         Assert.Equal(93.25, s.GetProperty("bestLap").GetDouble());
         Assert.Equal(100, j.GetProperty("car").GetProperty("ordinal").GetInt32());
@@ -125,7 +125,7 @@ public class RuleTests
 
         d.Push(P(ordinal: 200, speed: 10), 30);
         s = Json(d, 30).GetProperty("session");
-        Assert.Equal(10, s.GetProperty("topSpeed").GetDouble());
+        Assert.Equal(36, s.GetProperty("topSpeed").GetDouble());
         Assert.Equal(0, s.GetProperty("peakG").GetProperty("total").GetDouble());
         Assert.Equal(JsonValueKind.Null, s.GetProperty("bestLap").ValueKind);
         Assert.Equal(200, Json(d, 30).GetProperty("car").GetProperty("ordinal").GetInt32());
