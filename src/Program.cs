@@ -104,7 +104,7 @@ public static class Program
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             var r = doc.RootElement;
             if (r.TryGetProperty("port", out var pt) && pt.TryGetInt32(out int p)) Port = CleanPort(p);
-            if (r.TryGetProperty("wsPort", out var wp) && wp.TryGetInt32(out int wever) && wever > 1023 && wever < 65536) WsPort = wever;
+            if (r.TryGetProperty("wsPort", out var wp) && wp.TryGetInt32(out int wsPort) && wsPort > 1023 && wsPort < 65536) WsPort = wsPort;
             if (r.TryGetProperty("network", out var net)) Network = net.ValueKind == JsonValueKind.True;
             if (r.TryGetProperty("forward", out var fw) && fw.ValueKind == JsonValueKind.Array)
                 foreach (var e in fw.EnumerateArray())
