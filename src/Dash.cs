@@ -83,7 +83,7 @@ public sealed class Dash
 
         // The lowest positive time seen in either field is kept; zero and negative times never
         // count.
-        foreach (double v in new[] { (double)p.BestLap, (double)p.LastLap })
+        foreach (double v in new[] { p.BestLap, p.LastLap })
             if (Ok(v) && v > 0 && (bestLap is null || v < bestLap)) bestLap = v;
 
         // A packet with ordinal 0 does not replace the car shown.
@@ -177,13 +177,13 @@ public sealed class Dash
             }
 
             w.WriteStartObject("session");
-            Num(w, "topSpeed", topSpeed > 0 ? R1(topSpeed * 3.6) : (double?)null);
+            Num(w, "topSpeed", topSpeed > 0 ? R1(topSpeed * 3.6) : null);
             w.WriteStartObject("peakG");
             Num(w, "lat", R3(peakLat));
             Num(w, "lon", R3(peakLon));
             Num(w, "total", R3(peakTot));
             w.WriteEndObject();
-            Num(w, "bestLap", bestLap is null ? (double?)null : R3(bestLap.Value));
+            Num(w, "bestLap", bestLap is null ? null : R3(bestLap.Value));
             w.WriteEndObject();
 
             if (P is not null && State(now) == "driving")
@@ -201,7 +201,7 @@ public sealed class Dash
                 w.WriteNumber("idle", Math.Round(p.IdleRpm));
                 // Rpm 6000 with MaxRpm 8000 gives 0.75. The ratio is clamped to 0..1, and a MaxRpm
                 // of zero or less yields null instead of dividing by it.
-                Num(w, "frac", p.MaxRpm > 0 ? R3(Math.Clamp(p.Rpm / p.MaxRpm, 0, 1)) : (double?)null);
+                Num(w, "frac", p.MaxRpm > 0 ? R3(Math.Clamp(p.Rpm / p.MaxRpm, 0, 1)) : null);
                 w.WriteEndObject();
                 Num(w, "boost", R1(p.Boost));
                 w.WriteNumber("power", Math.Round(p.Power / 745.7)); // W to hp
@@ -215,10 +215,10 @@ public sealed class Dash
                 // LapNumber 2 gives lap 3.
                 w.WriteNumber("lap", p.LapNumber + 1);
                 w.WriteNumber("laps", p.LapNumber);
-                Num(w, "current", p.CurrentLap > 0 ? R3(p.CurrentLap) : (double?)null);
-                Num(w, "last", p.LastLap > 0 ? R3(p.LastLap) : (double?)null);
-                Num(w, "best", p.BestLap > 0 ? R3(p.BestLap) : (double?)null);
-                Num(w, "time", p.RaceTime > 0 ? R3(p.RaceTime) : (double?)null);
+                Num(w, "current", p.CurrentLap > 0 ? R3(p.CurrentLap) : null);
+                Num(w, "last", p.LastLap > 0 ? R3(p.LastLap) : null);
+                Num(w, "best", p.BestLap > 0 ? R3(p.BestLap) : null);
+                Num(w, "time", p.RaceTime > 0 ? R3(p.RaceTime) : null);
                 w.WriteEndObject();
                 w.WriteNumber("distance", Math.Round(p.Distance));
 
