@@ -20,6 +20,9 @@ namespace RedlineLink;
 public static partial class Tray
 {
     private static nint hwnd, icon;
+    // The icon's messages come back to the window as WM_TRAY; NIF_* say which fields Data fills.
+    private const uint WM_TRAY = 0x8001;
+    private const uint NIF_MESSAGE = 1, NIF_ICON = 2, NIF_TIP = 4;
 
     // ---- what Windows calls (user32 and shell32, all already there) -------
 
@@ -127,23 +130,23 @@ public static partial class Tray
 
     private static unsafe void Menu()
     {
-        var M = CreatePopupMenu();
+        var menu = CreatePopupMenu();
         const uint MF_STRING = 0x0000, MF_GRAYED = 0x0001,
                    MF_SEPARATOR = 0x0800, MF_CHECKED = 0x0008;
 
-        Add(M, MF_GRAYED, 1, "Redline Link: " + Program.Status());
-        Add(M, MF_SEPARATOR, 0, "");
-        Add(M, MF_STRING, 2, "Open the folder");
-        Add(M, MF_STRING | (StartsWithWindows() ? MF_CHECKED : 0), 3,
+        Add(menu, MF_GRAYED, 1, "Redline Link: " + Program.Status());
+        Add(menu, MF_SEPARATOR, 0, "");
+        Add(menu, MF_STRING, 2, "Open the folder");
+        Add(menu, MF_STRING | (StartsWithWindows() ? MF_CHECKED : 0), 3,
             "Start with Windows");
-        Add(M, MF_SEPARATOR, 0, "");
-        Add(M, MF_STRING, 4, "Quit");
+        Add(menu, MF_SEPARATOR, 0, "");
+        Add(menu, MF_STRING, 4, "Quit");
 
         POINT p; GetCursorPos(&p);
         SetForegroundWindow(hwnd);
-        int pick = TrackPopupMenu(M, 0x0102 /*RETURNCMD|RIGHTBUTTON*/,
+        int pick = TrackPopupMenu(menu, 0x0102 /*RETURNCMD|RIGHTBUTTON*/,
                                   p.x, p.y, 0, hwnd, IntPtr.Zero);
-        DestroyMenu(M);
+        DestroyMenu(menu);
 
         if (pick == 2) try
         {
@@ -165,7 +168,7 @@ public static partial class Tray
     [UnmanagedCallersOnly]
     private static unsafe nint WndProc(nint h, uint m, nint w, nint l)
     {
-        const uint WM_TRAY = 0x8001, WM_RBUTTONUP = 0x0205,
+        const uint WM_RBUTTONUP = 0x0205,
                    WM_LBUTTONUP = 0x0202, WM_TIMER = 0x0113;
         if (m == WM_TRAY && ((uint)l == WM_RBUTTONUP ||
                              (uint)l == WM_LBUTTONUP))
@@ -177,7 +180,7 @@ public static partial class Tray
         {
             // The tooltip is how someone with their game full screen sees the
             // two numbers that matter.
-            var d = Data(4);
+            var d = Data(NIF_TIP);
             Shell_NotifyIconW(1, &d);
             return 0;
         }
@@ -189,7 +192,6 @@ public static partial class Tray
     /// once the menu's Quit has destroyed the window.</summary>
     public static unsafe void Run()
     {
-        const uint NIF_MESSAGE = 1, NIF_ICON = 2, NIF_TIP = 4;
         nint inst = GetModuleHandleW(0);
         fixed (char* name = "RedlineLink")
         {
@@ -231,7 +233,7 @@ public static partial class Tray
         var d = new NOTIFYICONDATAW
         {
             cbSize = (uint)sizeof(NOTIFYICONDATAW), hWnd = hwnd, uID = 1,
-            uFlags = flags, uCallbackMessage = 0x8001, hIcon = icon
+            uFlags = flags, uCallbackMessage = WM_TRAY, hIcon = icon
         };
         string tip = "Redline Link: " + Program.Status() +
                      $", {Program.Forwarded} forwarded";
